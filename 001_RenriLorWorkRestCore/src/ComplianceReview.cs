@@ -69,7 +69,7 @@ public static class ComplianceReview
         var days = new List<DayIssue>();
         foreach (var d in issues.Keys.Concat(questions.Keys).Distinct().Order())
         {
-            // A day with any breach is an Issue, even if it also has questions.
+            // A day with any breach is a Violation, even if it also has questions.
             var violation = issues.ContainsKey(d);
             var reasons = new List<string>();
             if (issues.TryGetValue(d, out var a)) reasons.AddRange(a);
@@ -78,7 +78,7 @@ public static class ComplianceReview
             if (slots.Contains('D')) reasons.Add(DrillNote);
             // A day with no fully known log defaults to 24 rest hours, so the summary never quotes
             // a daily shortfall for it.
-            days.Add(new DayIssue(d, violation ? DayIssueKind.Issue : DayIssueKind.Question, reasons,
+            days.Add(new DayIssue(d, violation ? DayIssueKind.Violation : DayIssueKind.Warning, reasons,
                 Summary(slots, violation, weekRest.GetValueOrDefault(d, 24),
                     weekDay.TryGetValue(d, out var x) ? x : null,
                     violation ? a!.Count : b!.Count)));

@@ -32,7 +32,7 @@ public static partial class DayComment
                 var state = ordered.LastOrDefault(s => s.EffectiveLocal <= time);
                 // Slots before the first recorded state add no word.
                 if (state is null) continue;
-                word = state.Position == VesselPosition.Sea ? "S" : "P";
+                word = state.Position == ShipPosition.Sea ? "S" : "P";
             }
             // Each word appears once, in order of first occurrence.
             if (!words.Contains(word)) words.Add(word);

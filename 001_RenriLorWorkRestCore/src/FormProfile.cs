@@ -54,4 +54,4 @@ public sealed record FormProfile(
 /// Tek hücre yazım talimatı. <see cref="Write"/> true ise <see cref="Text"/> yaprağa yazılır;
 /// false ise o hücreye dokunulmaz.
 /// </summary>
-public sealed record CellWrite(bool Write, string Text);
+public sealed record CellWrite(bool Write, string Text = "");

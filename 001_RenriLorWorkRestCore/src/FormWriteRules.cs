@@ -15,11 +15,11 @@ public static class FormWriteRules
     {
         // Every index below assumes exactly 48 codes, so hourly cell n can read slots 2n and 2n+1.
         if (slots.Length != 48) throw new ArgumentException("A day must have 48 slots.");
-        int cellCount = grid.Granularity == Granularity.HalfHour ? 48 : 24;
+        int cellCount = grid.Granularity == GridGranularity.HalfHour ? 48 : 24;
         var cells = new CellWrite[cellCount];
         for (int cell = 0; cell < cellCount; cell++)
         {
-            if (grid.Granularity == Granularity.HalfHour)
+            if (grid.Granularity == GridGranularity.HalfHour)
             {
                 cells[cell] = ToText(profile, slots[cell], cell, warnings);
                 continue;

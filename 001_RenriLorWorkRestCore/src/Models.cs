@@ -20,6 +20,6 @@ public sealed class UnvalidatedComplianceEngine : IComplianceEngine
         // Findings are always empty; the status depends only on whether known intervals fill the
         // whole window.
         return new(Timeline.Hours(timeline, windowStart, to) == (to - windowStart).TotalHours
-            ? AssessmentStatus.NonCompliant : AssessmentStatus.Incomplete, Array.Empty<Finding>(), "unvalidated-draft");
+            ? AssessmentStatus.NotValidated : AssessmentStatus.InsufficientData, Array.Empty<Finding>(), "unvalidated-draft");
     }
 }

@@ -7,7 +7,7 @@ public static class SlotDecoder
     {
         // Hour-block forms have 24 cells, and each fills two half-hour slots: cell index 13 fills
         // slots 26 and 27.
-        int expected = grid.Granularity == TimeGranularity.HourBlocks ? 24 : 48;
+        int expected = grid.Granularity == GridGranularity.Hour ? 24 : 48;
         if (cells.Count != expected) throw new ArgumentException($"Expected {expected} cells, got {cells.Count}.");
         var slots = new char[48];
         var warnings = new List<string>();
@@ -30,7 +30,7 @@ public static class SlotDecoder
                 warnings.Add($"Tanınmayan sembol '{cells[i]}' (hücre {i + 1}).");
             }
 
-            if (grid.Granularity != TimeGranularity.HourBlocks)
+            if (grid.Granularity != GridGranularity.Hour)
             {
                 slots[i] = code;
             }

@@ -82,7 +82,7 @@ public sealed class CrewMonthData(
                     person.Id, d, assignments, states, log, eventList);
 
                 // Days of these origins are left out of the month.
-                if (resolved.Origin is DayOrigin.Improvised or DayOrigin.UnscheduledPeriod)
+                if (resolved.Origin is DayOrigin.MissingDefinition or DayOrigin.NotAboard)
                     continue;
                 // Skipped days leave gaps, so callers must not assume every date in the range has
                 // an entry.
@@ -117,7 +117,7 @@ public sealed class CrewMonthData(
     {
         // A logged day whose comment was generated automatically is regenerated, so it follows
         // later changes to the vessel states.
-        if (day.Origin != DayOrigin.Logged || DayComment.IsAuto(day.Log.Comment))
+        if (day.Origin != DayOrigin.Manual || DayComment.IsAuto(day.Log.Comment))
             return DayComment.For(day.Log.Day, day.Log.Slots, states);
         return day.Log.Comment.Trim();
     }

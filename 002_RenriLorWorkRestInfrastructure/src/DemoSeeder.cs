@@ -83,16 +83,16 @@ public static class DemoSeeder
 
         // At sea from the start of the window.
         await schedules.SaveStateAsync(new VesselStateChange(
-            Dt(start, 0), ShipPosition.Seasail, ShipUtcMinutes, 0));
+            Dt(start, 0), ShipPosition.Sea, ShipUtcMinutes, 0));
 
         // The month before today, as days back, hour and position.
         var movements = new (int Back, int Hour, ShipPosition Position)[]
         {
             (20, 14, ShipPosition.Port),
             (14, 6, ShipPosition.Anchor),
-            (13, 10, ShipPosition.Seasail),
+            (13, 10, ShipPosition.Sea),
             (9, 16, ShipPosition.Port),
-            (6, 8, ShipPosition.Seasail),
+            (6, 8, ShipPosition.Sea),
             (3, 20, ShipPosition.Port),
         };
         foreach (var (back, hour, position) in movements)

@@ -42,7 +42,7 @@ public static class EngExport
             var summary = ComplianceReview.Summarize(c.KnownLogs, first, last, c.PriorRest);
             return new EngCrewRow(
                 c, titles[i], days.Count,
-                summary.Days.Count(d => d.Kind == DayIssueKind.BreachesLimit),
+                summary.Days.Count(d => d.Kind == DayIssueKind.Violation),
                 days.Count(d => d.Value.Log.Slots.Contains('?')));
         }).ToList();
     }

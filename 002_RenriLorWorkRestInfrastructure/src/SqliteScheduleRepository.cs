@@ -29,7 +29,7 @@ public sealed class SqliteScheduleRepository(string path) : IScheduleRepository
         var rows = new List<CrewSchedule>();
         // Every row read is validated, so a bad stored row throws here instead of being returned.
         while (await reader.ReadAsync())
-            rows.Add(new(Guid.Parse(reader.GetString(0)), DateOnly.ParseExact(reader.GetString(1), "yyyy-MM-dd", CultureInfo.InvariantCulture,
+            rows.Add(new CrewSchedule(Guid.Parse(reader.GetString(0)), DateOnly.ParseExact(reader.GetString(1), "yyyy-MM-dd", CultureInfo.InvariantCulture,
                 DateTimeStyles.None), reader.GetString(2), reader.GetString(3), reader.GetString(4), reader.GetInt32(5) != 0, reader.GetInt32(6) != 0,
                 reader.IsDBNull(7) ? null : DateOnly.Parse(reader.GetString(7), CultureInfo.InvariantCulture),
                 reader.IsDBNull(8) ? null : DateOnly.Parse(reader.GetString(8), CultureInfo.InvariantCulture), reader.GetInt32(9)).Validate());
@@ -74,7 +74,7 @@ public sealed class SqliteScheduleRepository(string path) : IScheduleRepository
         await using var reader = await cmd.ExecuteReaderAsync();
         var rows = new List<VesselStateChange>();
         while (await reader.ReadAsync())
-            rows.Add(new(DateTime.ParseExact(reader.GetString(0), "yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture,
+            rows.Add(new VesselStateChange(DateTime.ParseExact(reader.GetString(0), "yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture,
                 DateTimeStyles.None), (ShipPosition)reader.GetInt32(1), reader.GetInt32(2), reader.GetInt32(3)).Validate());
         return rows;
     }
