@@ -4,17 +4,17 @@ using RenriLor.WorkRest.Infrastructure;
 namespace RenriLor.WorkRest.Tests;
 
 /// <summary>A temporary data folder, as DemoMode.DataDirectory gives the program, removed afterwards.</summary>
-internal sealed class DataFolder : IDisposable
+public sealed class DataFolder : IDisposable
 {
     public static readonly DateOnly Today = new(2026, 3, 20);
     public string Path { get; } = Directory.CreateTempSubdirectory("renrilor-test-").FullName;
     public string Db => System.IO.Path.Combine(Path, "workrest.db");
     public VesselSettingsStore Settings => new(System.IO.Path.Combine(Path, "settings.json"));
 
-    public static async Task<DataFolder> SeededAsync()
+    public static async Task<DataFolder> SeededAsync(DateOnly? today = null)
     {
         var folder = new DataFolder();
-        Assert.True(await DemoSeeder.SeedIfEmptyAsync(folder.Path, Today));
+        Assert.True(await DemoSeeder.SeedIfEmptyAsync(folder.Path, today ?? Today));
         return folder;
     }
 
