@@ -124,7 +124,7 @@ public partial class ExcelView : UserControl
                 var sum = ComplianceReview.Summarize(row.Month.KnownLogs, first, last, row.Month.PriorRest);
                 // Only rest-shortfall days that have no acknowledgement for the same crew member
                 // and day are counted. Acknowledged days drop out.
-                checkable += sum.Days.Count(d => d.Kind == DayIssueKind.RestShortfall && !ackList.Any(a => a.CrewId == row.Month.Crew.Id && a.Day == d.Day));
+                checkable += sum.Days.Count(d => d.Kind == DayIssueKind.Violation && !ackList.Any(a => a.CrewId == row.Month.Crew.Id && a.Day == d.Day));
             }
 
             var notes = EngExport.Notes(selected, checkable, Year, Month, DateOnly.FromDateTime(DateTime.Today), settings.Vessel);

@@ -132,6 +132,7 @@ public partial class MainWindow
         panelPage.Children.Add(statusCard);
         panelPage.Children.Add(complianceView);
         eventsCard = new EventsCard(storage, schedule, dailyLog, workEvents);
+        eventsCard.Changed += () => complianceView.ActivateAsync();
         marksCard = new ManualMarksCard(storage, dailyLog, async day =>
         {
             workRestView.ShowDay(day);

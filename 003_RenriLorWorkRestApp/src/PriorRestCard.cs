@@ -49,7 +49,7 @@ public sealed class PriorRestCard : Border
         Padding = new Thickness(16);
         Margin = new Thickness(0, 0, 0, 14);
 
-        month.DisplayMemberPath = nameof(Loc.Month.Name);
+        month.DisplayMemberPath = nameof(MonthItem.Name);
         month.ItemsSource = Loc.Months;
         // Uses the same month-minus-one index that Start relies on.
         month.SelectedIndex = DateTime.Today.Month - 1;

@@ -97,8 +97,8 @@ public sealed class StatusCard : Border
                 chip.Text = VesselStatus.Name(last.Position);
                 (chipBox.Background, chip.Foreground) = last.Position switch
                 {
-                    ShipPosition.OnPassage => (new SolidColorBrush(Color.FromRgb(30, 64, 175)), (Brush)Brushes.White),
-                    ShipPosition.InPort => (new SolidColorBrush(Color.FromRgb(22, 101, 52)), (Brush)Brushes.White),
+                    ShipPosition.Sea => (new SolidColorBrush(Color.FromRgb(30, 64, 175)), (Brush)Brushes.White),
+                    ShipPosition.Port => (new SolidColorBrush(Color.FromRgb(22, 101, 52)), (Brush)Brushes.White),
                     _ => (new SolidColorBrush(Color.FromRgb(146, 64, 14)), (Brush)Brushes.White),
                 };
                 info.Text = VesselStatus.LastChangeText(last, DateOnly.FromDateTime(DateTime.Today))
@@ -112,8 +112,8 @@ public sealed class StatusCard : Border
             {
                 var label = option switch
                 {
-                    ShipPosition.OnPassage => Lang.T("🚢  Seyire çıkış", "🚢  Departure"),
-                    ShipPosition.InPort => Lang.T("⚓  Limana varış", "⚓  Port arrival"),
+                    ShipPosition.Sea => Lang.T("🚢  Seyire çıkış", "🚢  Departure"),
+                    ShipPosition.Port => Lang.T("⚓  Limana varış", "⚓  Port arrival"),
                     _ => Lang.T("Demire varış", "Anchoring"),
                 };
                 var button = new Button

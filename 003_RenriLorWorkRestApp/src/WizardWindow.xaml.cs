@@ -71,13 +71,13 @@ public partial class WizardWindow : Window
                 var merged = ExcelFormScanner.MergedArea(filePath, probe.Sheet, probe.FirstDayRow, probe.FirstSlotColumn);
                 // A merged area that starts left of the typed column means the grid would be read
                 // from the middle of a box, shifting every slot.
-                if (merged is { } area && area.firstColumn != probe.FirstSlotColumn)
+                if (merged is { } area && area.FirstColumn != probe.FirstSlotColumn)
                     throw new InvalidOperationException(
-                        $"{ColumnLetter(probe.FirstSlotColumn)} sütunu, birleşik {area.range} alanının ortasında. " +
-                        $"00-01 saat kutusunun başladığı sütunu yazın (bu alan {ColumnLetter(area.firstColumn)} sütunundan başlıyor; ENG 06-02 formunda saatler F sütunundan başlar).");
+                        $"{ColumnLetter(probe.FirstSlotColumn)} sütunu, birleşik {area.Address} alanının ortasında. " +
+                        $"00-01 saat kutusunun başladığı sütunu yazın (bu alan {ColumnLetter(area.FirstColumn)} sütunundan başlıyor; ENG 06-02 formunda saatler F sütunundan başlar).");
                 // An unmerged cell counts as one column; anything wider than 4 is rejected as not
                 // being an hour box.
-                var sampleColumnsPerCell = merged?.columnCount ?? 1;
+                var sampleColumnsPerCell = merged?.Columns ?? 1;
                 if (sampleColumnsPerCell > 4)
                     throw new InvalidOperationException(
                         $"{ColumnLetter(probe.FirstSlotColumn)}{probe.FirstDayRow} hücresi {sampleColumnsPerCell} sütun genişliğinde; bu bir saat kutusu gibi görünmüyor. 00-01 saat kutusunun sütununu kontrol edin.");

@@ -156,16 +156,16 @@ public partial class WorkRestView
                     // A clearly future day carries no outcome until real time reaches it,
                     // but an existing saved log is always real.
                     bool future = row is null && item.Day > DateOnly.FromDateTime(DateTime.Today)
-                                  && resolved.Origin is (DayOrigin.Schedule or DayOrigin.ShipPosition);
+                                  && resolved.Origin is (DayOrigin.Defined or DayOrigin.MissingPosition);
                     // Future days show all-unknown cells with no comment.
                     if(future) resolved = resolved with { Log = resolved.Log with { Slots=DailyLog.UnknownSlots, Comment="" } };
                     string origin = future ? L("Henüz gelmedi","Not yet")
                         : resolved.Origin switch {
                         DayOrigin.Manual=>L("Elle","Manual"),
-                        DayOrigin.Schedule=>L("Tanımdan","From definitions"),
+                        DayOrigin.Defined=>L("Tanımdan","From definitions"),
                         DayOrigin.NotAboard=>L("Gemide değil","Not aboard"),
                         DayOrigin.ClockChange=>L("Saat değişimi","Clock change"),
-                        DayOrigin.WorkPattern=>L("Vardiya tanımla","Define work pattern"),
+                        DayOrigin.MissingDefinition=>L("Vardiya tanımla","Define work pattern"),
                         _=>L("Gemi durumu gir","Enter ship position")};
                     list.Add(new TimelineRow(resolved.Log,Monthly?item.Day.ToString("dd.MM.yyyy",CultureInfo.InvariantCulture):$"{item.Person.Name} · {item.Person.Rank}",origin,states,future));
                 }
@@ -186,7 +186,7 @@ public partial class WorkRestView
                     // prior-rest records and is null when no record exists. Otherwise a day with
                     // any unknown cell has unknown rest.
                     earlierRest[(item.Person.Id,earlier)] =
-                        r.Origin is DayOrigin.WorkPattern or DayOrigin.NotAboard
+                        r.Origin is DayOrigin.MissingDefinition or DayOrigin.NotAboard
                             ? previousDays.FirstOrDefault(p=>p.CrewId==item.Person.Id && p.Day==earlier)?.RestHours
                             : r.Log.Slots.Contains('?') ? null : r.Log.RestHours;
                 }
