@@ -48,7 +48,7 @@ public class EngExportTests(MarchExport export) : IClassFixture<MarchExport>
         Assert.Equal(("Ahmet Demir", "FITTER", "X", ""), (chief.Cell("AM5").GetString(), chief.Cell("AM6").GetString(), chief.Cell("Q7").GetString(), chief.Cell("J7").GetString()));
         Assert.Equal("03/26", chief.Cell("AM7").GetFormattedString());
         Assert.Equal(new DateTime(2026, 3, 1), chief.Cell("A14").GetDateTime());
-        // 1 March at sea: 08-12 and 13-17; hour 8 is column V, hour 12 (T... Z, AB, AD) stays empty.
+        // 1 March at sea: 08-12 and 13-17; hour 8 is column V, hour 12 is AD (empty), hour 13 is AF.
         Assert.Equal(("X", "", "X"), (chief.Cell("V14").GetString(), chief.Cell("AD14").GetString(), chief.Cell("AF14").GetString()));
         Assert.Equal(("M", "M"), (chief.Cell("Z31").GetString(), chief.Cell("AB31").GetString()));   // 18 March 10-12
         Assert.Equal(("X", "D", "X"), (chief.Cell("X36").GetString(), chief.Cell("Z36").GetString(), chief.Cell("AB36").GetString()));   // 23 March
