@@ -182,9 +182,9 @@ public static class Eng0602Workbook
         {
             // fitToWidth/fitToHeight only take effect when sheetPr carries pageSetUpPr fitToPage.
             // sheetPr must be the first child of worksheet.
-            if (Regex.IsMatch(xml, @"<x:sheetPr\s*/>"))
-                xml = Regex.Replace(xml, @"<x:sheetPr\s*/>", @"<x:sheetPr><x:pageSetUpPr fitToPage=""1"" /></x:sheetPr>");
-            else if (Regex.IsMatch(xml, @"<x:sheetPr[^>]*>"))
+            if (Regex.IsMatch(xml, @"<x:sheetPr\b[^>]*/>"))
+                xml = Regex.Replace(xml, @"<x:sheetPr\b([^>]*?)\s*/>", @"<x:sheetPr$1><x:pageSetUpPr fitToPage=""1"" /></x:sheetPr>");
+            else if (Regex.IsMatch(xml, @"<x:sheetPr\b[^>]*>"))
                 xml = ReplaceFirst(xml, "</x:sheetPr>", @"<x:pageSetUpPr fitToPage=""1"" /></x:sheetPr>");
             else
                 xml = new Regex(@"(<x:worksheet[^>]*>)").Replace(xml,
