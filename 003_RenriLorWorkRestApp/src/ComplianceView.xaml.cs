@@ -13,6 +13,7 @@ public partial class ComplianceView : UserControl
     private readonly IComplianceAckRepository acks;
     private ReviewItem? selected;
     private bool loading;
+    private bool reloadPending;
     private bool ready;
 
     public event Action<int>? OpenViolationsChanged;
@@ -43,9 +44,10 @@ public partial class ComplianceView : UserControl
 
     private async Task LoadAsync()
     {
-        // A reload that starts while another is running is dropped, not queued. This applies to
-        // picker changes and to the reload after saving or removing.
-        if (loading) return;
+        // A reload that starts while another is running is queued: the running load starts it
+        // again when it ends. This applies to picker changes and to the reload after saving or
+        // removing.
+        if (loading) { reloadPending = true; return; }
         loading = true;
         try
         {
@@ -107,6 +109,7 @@ public partial class ComplianceView : UserControl
         finally
         {
             loading = false;
+            if (reloadPending) { reloadPending = false; await LoadAsync(); }
         }
     }
 

@@ -17,6 +17,7 @@ public partial class EventWindow : Window
     private readonly IScheduleRepository schedules;
     private readonly SqliteDailyLogRepository logs;
     private readonly IWorkEventRepository events;
+    private readonly Guid newId = Guid.NewGuid();
     private IReadOnlyList<CrewMember> people = Array.Empty<CrewMember>();
     private IReadOnlyList<CrewSchedule> assignments = Array.Empty<CrewSchedule>();
 
@@ -131,8 +132,9 @@ public partial class EventWindow : Window
             if (picked.Count == 0) throw new InvalidOperationException(Lang.T("En az bir personel seçin.", "Select at least one crew member."));
 
             var (start, end) = WorkEvent.Times(day, from, to);
-            // Editing keeps the existing Id; a new event gets a fresh one.
-            var ev = new WorkEvent(existing?.Id ?? Guid.NewGuid(), (char)CodePicker.SelectedValue!,
+            // Editing keeps the existing Id; a new event gets one made with the window, so a save
+            // retried after a failure replaces the stored event instead of adding it twice.
+            var ev = new WorkEvent(existing?.Id ?? newId, (char)CodePicker.SelectedValue!,
                 start, end, picked.Select(p => p.Id).ToList(), NoteBox.Text.Trim()).Validate();
             await events.SaveAsync(ev);
             // The notice is built only after the event is stored.

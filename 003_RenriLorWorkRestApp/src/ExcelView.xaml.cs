@@ -22,6 +22,7 @@ public partial class ExcelView : UserControl
     private static readonly CultureInfo Tr = CultureInfo.GetCultureInfo("tr-TR");
     private bool ready;
     private List<ExcelCrewItem> items = new();
+    private int loadVersion;
 
     public ExcelView(CrewMonthData data, IComplianceAckRepository acks, VesselSettingsStore settingsStore)
     {
@@ -70,12 +71,15 @@ public partial class ExcelView : UserControl
         ShowTemplate();
         settings = settingsStore.Load();
         CreateButton.Content = Lang.T("⬇  Excel oluştur (" + MonthLabel + ")", "⬇  Create Excel (" + MonthLabel + ")");
+        var version = ++loadVersion;
         try
         {
             var first = new DateOnly(Year, Month, 1);
             // This gives the month's last day, for example 29 Feb for February 2024.
             var last = first.AddMonths(1).AddDays(-1);
             (var crews, var stateChanges) = await data.LoadAsync(first.AddDays(-6), last.AddDays(1), DateOnly.FromDateTime(DateTime.Today));
+            // A load started later, for the period now in the pickers, shows its own rows instead.
+            if (version != loadVersion) return;
             states = stateChanges;
             items = EngExport.Rows(crews, Year, Month).Select(r => new ExcelCrewItem(r)).ToList();
             CrewGrid.ItemsSource = items;

@@ -199,7 +199,11 @@ public static class Loc
         // Only string content is replaced. A TextBlock used as content is reached through the
         // children instead.
         if (node is ContentControl control && Translate(control.Content) is { } text)
-            control.Content = text;            // TabItem, Button, CheckBox, GroupBox headers
+            control.Content = text;            // Button, CheckBox, Label
+        // A string header reaches the walk below as a plain object and stops there, so TabItem,
+        // GroupBox and Expander headers are translated here.
+        if (node is HeaderedContentControl headered && Translate(headered.Header) is { } header)
+            headered.Header = header;
         // Only a tooltip given as a string is translated; a tooltip built from controls is not
         // changed here.
         if (node is FrameworkElement fe && Translate(fe.ToolTip) is { } tip)

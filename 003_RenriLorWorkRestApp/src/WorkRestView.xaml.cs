@@ -22,7 +22,7 @@ public partial class WorkRestView
     /// Rest hours for days outside the loaded rows, keyed by crew and day. A null value means the
     /// rest is unknown and makes the 7-day total unavailable.
     /// </summary>
-    private readonly Dictionary<(Guid CrewId, DateOnly Day), double?> earlierRest = [];
+    private Dictionary<(Guid CrewId, DateOnly Day), double?> earlierRest = [];
     private readonly ObservableCollection<TimelineRow> rows = [];
     private readonly Stack<RowState[]> undo = new();
     private readonly Stack<RowState[]> redo = new();
@@ -172,27 +172,27 @@ public partial class WorkRestView
             }
             // The 7-day total needs the six days before each row. Days already loaded are skipped,
             // and each person-day is resolved only once.
-            earlierRest.Clear();
+            var nextEarlierRest = new Dictionary<(Guid CrewId, DateOnly Day), double?>();
             var previousDays = prior is null ? [] : await prior.ListAsync();
             var planned = persons.ToHashSet();
             foreach(var item in persons)
                 for(int offset=1; offset<=6; offset++)
                 {
                     var earlier = item.Day.AddDays(-offset);
-                    if(planned.Contains((item.Person,earlier)) || earlierRest.ContainsKey((item.Person.Id,earlier))) continue;
+                    if(planned.Contains((item.Person,earlier)) || nextEarlierRest.ContainsKey((item.Person.Id,earlier))) continue;
                     var earlierLog = await logs.GetAsync(item.Person.Id,earlier);
                     var r = generator.Resolve(item.Person.Id,earlier,schedules,states,earlierLog,sharedEvents);
                     // For days with no work pattern or spent off board, rest comes from the
                     // prior-rest records and is null when no record exists. Otherwise a day with
                     // any unknown cell has unknown rest.
-                    earlierRest[(item.Person.Id,earlier)] =
+                    nextEarlierRest[(item.Person.Id,earlier)] =
                         r.Origin is DayOrigin.MissingDefinition or DayOrigin.NotAboard
                             ? previousDays.FirstOrDefault(p=>p.CrewId==item.Person.Id && p.Day==earlier)?.RestHours
                             : r.Log.Slots.Contains('?') ? null : r.Log.RestHours;
                 }
-            // Rows are replaced only after every lookup has finished, so a failed load leaves the
-            // previous rows and their undo history untouched.
-            rows.Clear();
+            // Rows and the earlier-day rest are replaced only after every lookup has finished, so a
+            // failed load leaves the previous rows, their 7-day totals and their undo history untouched.
+            earlierRest = nextEarlierRest; rows.Clear();
             foreach(var row in list)
             {
                 row.WeekRestSource = WeekRestOf; row.Changed = RefreshWeeks; rows.Add(row);
