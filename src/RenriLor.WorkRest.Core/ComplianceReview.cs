@@ -26,16 +26,16 @@ public static class ComplianceReview
         var findings = RestRules.Evaluate(logs, from, to);
         var issues = new Dictionary<DateOnly, List<string>>();      // confirmed breach
         var questions = new Dictionary<DateOnly, List<string>>();   // confirms a limit, does not state a breach
+        var dailyRest = new Dictionary<DateOnly, double>();
         var weekRest = new Dictionary<DateOnly, double>();
-        var weekDay = new Dictionary<DateOnly, double>();
         foreach (var d in Days(from, to))
             if (byDay.TryGetValue(d, out var log) && !log.Slots.Contains('?'))
             {
-                weekRest[d] = log.RestHours;
+                dailyRest[d] = log.RestHours;
                 var spans = Enumerable.Range(0, 7).Select(i => Rest(d.AddDays(-i))).ToList();
                 // A seven-day total exists only when all seven days are known. For example, seven
                 // days of 11 hours each make 77, which just meets the minimum.
-                if (spans.All(w => w is not null)) weekDay[d] = spans.Sum(w => w!.Value);
+                if (spans.All(w => w is not null)) weekRest[d] = spans.Sum(w => w!.Value);
             }
         foreach (var f in findings)
         {
@@ -50,7 +50,7 @@ public static class ComplianceReview
             if (key < from || key > to) continue;
             // On a day already under 10 hours of daily rest, the rolling-window finding would
             // repeat the same shortfall.
-            if (f.Code == "WINDOW_REST" && weekRest.TryGetValue(key, out var rest) && rest < 10)
+            if (f.Code == "WINDOW_REST" && dailyRest.TryGetValue(key, out var rest) && rest < 10)
                 continue;   // daily rest already quoted; the 24-hour count is the same fact
             // Only daily rest and continuous work count as breaches; window, continuous-rest and
             // split-rest findings are raised as questions.
@@ -58,7 +58,7 @@ public static class ComplianceReview
             if (!dict.TryGetValue(key, out var list)) dict[key] = list = [];
             list.Add(Text(f));
         }
-        foreach (var (d, hours) in weekDay)
+        foreach (var (d, hours) in weekRest)
             if (hours < 77)
             {
                 if (!issues.TryGetValue(d, out var list)) issues[d] = list = [];
@@ -79,8 +79,8 @@ public static class ComplianceReview
             // A day with no fully known log defaults to 24 rest hours, so the summary never quotes
             // a daily shortfall for it.
             days.Add(new DayIssue(d, violation ? DayIssueKind.Violation : DayIssueKind.Warning, reasons,
-                Summary(slots, violation, weekRest.GetValueOrDefault(d, 24),
-                    weekDay.TryGetValue(d, out var x) ? x : null,
+                Summary(slots, violation, dailyRest.GetValueOrDefault(d, 24),
+                    weekRest.TryGetValue(d, out var x) ? x : null,
                     violation ? a!.Count : b!.Count)));
         }
         // Counts every logged day, including those with unknown slots; WorkHours counts only the
@@ -89,8 +89,8 @@ public static class ComplianceReview
         return new MonthSummary(
             logged.Count,
             logged.Sum(d => byDay[d].WorkHours),
+            dailyRest.Count > 0 ? dailyRest.Values.Min() : null,
             weekRest.Count > 0 ? weekRest.Values.Min() : null,
-            weekDay.Count > 0 ? weekDay.Values.Min() : null,
             days);
     }
 

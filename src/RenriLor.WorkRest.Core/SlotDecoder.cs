@@ -16,8 +16,8 @@ public static class SlotDecoder
             char code;
             // This is tested before ordinary symbols, and validation keeps the half-hour symbol
             // distinct from them.
-            bool misreadHalfHour = SymbolMapping.IsHalfHour(profile, cells[i]);
-            if (misreadHalfHour)
+            bool halfHour = SymbolMapping.IsHalfHour(profile, cells[i]);
+            if (halfHour)
             {
                 // A half-hour figure shows work in this hour but not which half;
                 // it is recorded as unknown instead of being guessed.

@@ -48,8 +48,8 @@ public static class VesselStatus
     {
         var gun = today.DayNumber - DateOnly.FromDateTime(last.EffectiveLocal).DayNumber;
         // A change dated after today also reads as today.
-        var baga = gun <= 0 ? "bugün" : gun + " gün önce";
-        var tr = $"Son değişiklik: {last.EffectiveLocal:dd.MM.yyyy HH:mm} {Verb(last.Position)} ({baga})";
+        var ago = gun <= 0 ? "bugün" : gun + " gün önce";
+        var tr = $"Son değişiklik: {last.EffectiveLocal:dd.MM.yyyy HH:mm} {Verb(last.Position)} ({ago})";
         return Lang.T(tr, $"Last change: {last.EffectiveLocal:dd.MM.yyyy HH:mm} {Verb(last.Position)} ({(gun <= 0 ? "today" : gun + " days ago")})");
     }
 
