@@ -14,18 +14,18 @@ namespace RenriLor.WorkRest.Infrastructure;
 /// </summary>
 public sealed class BackupService
 {
-    private readonly string db;
+    private readonly string dataDirectory;
     public const string DbName = "workrest.db";
     private const string SettingsName = "settings.json";
     private const string TemplateName = "ENG-06-02-sablon.xlsx";
     public const int MaxSchema = 7;
 
-    public BackupService(string dataDirectory) => db = dataDirectory;
+    public BackupService(string dataDirectory) => this.dataDirectory = dataDirectory;
 
-    private string Db => Path.Combine(db, DbName);
+    private string Db => Path.Combine(dataDirectory, DbName);
 
     /// <summary>Otomatik yedeklerin alındığı klasör — veri klasörünün altında (Yedekler).</summary>
-    public string AutoDirectory => Path.Combine(db, "Yedekler");
+    public string AutoDirectory => Path.Combine(dataDirectory, "Yedekler");
 
     /// <summary>Yedek zip'i (veritabanı + ayarlar + şablon) üretir.</summary>
     public async Task CreateAsync(string zipPath)
@@ -57,7 +57,7 @@ public sealed class BackupService
                 if (File.Exists(temp)) zip.CreateEntryFromFile(temp, DbName);
                 foreach (var name in new[] { SettingsName, TemplateName })
                 {
-                    var path = Path.Combine(db, name);
+                    var path = Path.Combine(dataDirectory, name);
                     if (File.Exists(path)) zip.CreateEntryFromFile(path, name);
                 }
                 var note = zip.CreateEntry("yedek.txt");
@@ -152,7 +152,7 @@ public sealed class BackupService
         using var zip = ZipFile.OpenRead(zipPath);
         foreach (var name in new[] { DbName, SettingsName, TemplateName })
         {
-            var target = Path.Combine(db, name);
+            var target = Path.Combine(dataDirectory, name);
             var entry = zip.GetEntry(name);
             if (entry is null)
             {

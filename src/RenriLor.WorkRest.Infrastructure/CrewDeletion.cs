@@ -33,8 +33,8 @@ public static class CrewDeletion
         var schedules = await Count(c, "CrewSchedule", id);
         var prior = await Count(c, "PriorRest", id);
         // Work events the person takes part in.
-        var rewards = (await EventsOf(c, null, id)).Count;
-        return new CrewDeletionInfo(logs, acks, schedules, prior, rewards);
+        var events = (await EventsOf(c, null, id)).Count;
+        return new CrewDeletionInfo(logs, acks, schedules, prior, events);
     }
 
     static async Task<int> Count(SqliteConnection c, string table, string id)

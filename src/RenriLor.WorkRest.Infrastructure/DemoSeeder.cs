@@ -116,12 +116,12 @@ public static class DemoSeeder
 
         // The rest recorded on the six days before the window, for every crew member.
         var prior = new SqlitePriorRestRepository(db);
-        // testimony is indexed by position, so it needs as many entries as LastSixBefore returns.
+        // restHours is indexed by position, so it needs as many entries as LastSixBefore returns.
         // Six days alternate 15 and 14 hours of rest.
         var seam = PriorRest.LastSixBefore(start);
-        var testimony = new[] { 15.0, 14.0, 15.0, 14.0, 15.0, 14.0 };
+        var restHours = new[] { 15.0, 14.0, 15.0, 14.0, 15.0, 14.0 };
         await prior.SaveAsync(all.SelectMany(id =>
-            seam.Select((d, i) => new PriorRest(id, d, testimony[i]))).ToList());
+            seam.Select((d, i) => new PriorRest(id, d, restHours[i]))).ToList());
 
         // Two long days: one acknowledged, one left open.
         var logs = new SqliteDailyLogRepository(db, null);

@@ -214,10 +214,10 @@ public static class EngFormImporter
             var port = "08-12, 13-17";
             var member = crew.FirstOrDefault(c => PreviousMonthReader.Key(c.Name) == group.Key);
             // Someone else in the same rank hands over their watches.
-            var resumed = crew.Where(c => PreviousMonthReader.Key(c.Name) != group.Key && Compact(c.Rank) == Compact(last.Duty))
+            var handedOver = crew.Where(c => PreviousMonthReader.Key(c.Name) != group.Key && Compact(c.Rank) == Compact(last.Duty))
                 .Select(c => assignments.Where(a => a.CrewId == c.Id).OrderByDescending(a => a.EffectiveFrom).FirstOrDefault())
                 .FirstOrDefault(a => a is not null);
-            if (resumed is not null) { sea = resumed.Sea; port = resumed.Port; }
+            if (handedOver is not null) { sea = handedOver.Sea; port = handedOver.Port; }
             // If either pattern fails to parse, both are reset together, so sea and port always
             // come from the same source.
             try { WorkPattern.Parse(sea); WorkPattern.Parse(port); }
@@ -241,7 +241,7 @@ public static class EngFormImporter
     {
         // Assignments are loaded once, so crew created in this loop never find a prior assignment.
         var existing = await schedules.ListAssignmentsAsync();
-        int created = 0, updated = 0, hourSheets = 0;
+        int created = 0, updated = 0, daysWritten = 0;
         foreach (var p in plan.People)
         {
             var member = p.Existing;
@@ -282,18 +282,18 @@ public static class EngFormImporter
                     if (comment.Length > 2000) comment = comment[..2000];
                     // The offset is taken from this machine's zone at noon on that day, clamped to
                     // ±840 minutes. For example, UTC+03:00 gives 180.
-                    int timeZone = Math.Clamp((int)TimeZoneInfo.Local.GetUtcOffset(day.ToDateTime(new TimeOnly(12, 0))).TotalMinutes, -14 * 60, 14 * 60);
+                    int utcOffset = Math.Clamp((int)TimeZoneInfo.Local.GetUtcOffset(day.ToDateTime(new TimeOnly(12, 0))).TotalMinutes, -14 * 60, 14 * 60);
                     // A day with no stored log starts at revision 0.
-                    rows.Add(new DailyLog(member.Id, day, timeZone, code, comment, existingLog?.Revision ?? 0));
+                    rows.Add(new DailyLog(member.Id, day, utcOffset, code, comment, existingLog?.Revision ?? 0));
                 }
                 // Stored days in this month with no imported day are deleted before the batch is
                 // saved, so the sheet alone decides which days of the month hold a log.
-                var atMonth = stored.Values.Where(l => !p.Slots.ContainsKey(l.Day)).ToList();
-                foreach (var drop in atMonth) await logs.DeleteManualAsync(drop);
+                var notImported = stored.Values.Where(l => !p.Slots.ContainsKey(l.Day)).ToList();
+                foreach (var drop in notImported) await logs.DeleteManualAsync(drop);
                 if (rows.Count > 0)
                 {
                     await logs.SaveBatchAsync(rows);
-                    hourSheets += rows.Count;
+                    daysWritten += rows.Count;
                 }
             }
         }
@@ -302,10 +302,9 @@ public static class EngFormImporter
             var earliest = plan.Months.Min();
             var current = settings.Load();
             // The record start only moves earlier. A missing or unreadable value is replaced.
-            if (!DateOnly.TryParse(current.RecordStart, CultureInfo.InvariantCulture, DateTimeStyles.None, out var existing2) || earliest < existing2)
+            if (!DateOnly.TryParse(current.RecordStart, CultureInfo.InvariantCulture, DateTimeStyles.None, out var recordStart) || earliest < recordStart)
                 settings.Save(current with { RecordStart = earliest.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) });
         }
-        // hourSheets counts days written, not sheets.
-        return new ImportResult(created, updated, hourSheets, plan.Months.Count);
+        return new ImportResult(created, updated, daysWritten, plan.Months.Count);
     }
 }

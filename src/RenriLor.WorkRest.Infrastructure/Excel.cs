@@ -307,19 +307,19 @@ public static class Eng0602Workbook
                 var filled = FillSheet(formXml, crew[c], vessel, imoFlag, year, month, firstSheet: c == 0);
 
                 // Çizim ortak → personel başına kopyalanır; her biri kendi çizim RELS'iyle işaret eder.
-                var rels2 = templateRels;
+                var sheetRels = templateRels;
                 if (drawingXml is not null && templateRels is not null)
                 {
                     var drawingCopy = $"xl/drawings/drawing{number}.xml";
                     Write(zip, drawingCopy, drawingXml);
                     if (drawingRels is not null) Write(zip, $"xl/drawings/_rels/drawing{number}.xml.rels", drawingRels);
                     // Each sheet's rels points to its own drawing copy by an absolute part name.
-                    rels2 = Regex.Replace(templateRels, @"Target=""[^""]*drawings/drawing[^""]*\.xml""", $"Target=\"/{drawingCopy}\"");
+                    sheetRels = Regex.Replace(templateRels, @"Target=""[^""]*drawings/drawing[^""]*\.xml""", $"Target=\"/{drawingCopy}\"");
                     newOverrideParts.Append($"<Override PartName=\"/{drawingCopy}\" ContentType=\"application/vnd.openxmlformats-officedocument.drawing+xml\" />");
                 }
 
                 Write(zip, sheetPath, filled);
-                if (rels2 is not null) Write(zip, $"xl/worksheets/_rels/sheet{number}.xml.rels", rels2);
+                if (sheetRels is not null) Write(zip, $"xl/worksheets/_rels/sheet{number}.xml.rels", sheetRels);
                 newOverrideParts.Append($"<Override PartName=\"/{sheetPath}\" ContentType=\"application/vnd.openxmlformats-officedocument.spreadsheetml.worksheet+xml\" />");
                 newRelParts.Append($"<Relationship Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/worksheet\" Target=\"/{sheetPath}\" Id=\"{relId}\" />");
                 // The sheet name sits in an attribute, so quotes are escaped too.
@@ -364,19 +364,19 @@ public static class Eng0602Workbook
                         @"<((?:x:)?)bgColor [^>]*/>", "<$1bgColor indexed=\"64\" />") + m.Groups[3].Value, 1);
 
                 // AM7 (ay) hücresinin sayı biçimi mm/yy yapılır.
-                const int monthKind = 165;                             // mm/yy
+                const int monthFormatId = 165;                         // mm/yy
                 // Uses the style index of the form's AM7 cell. Custom number formats start at 164,
                 // so 165 is in the custom range.
                 var amStyleMatch = Regex.Match(formXml, @"<x:c r=""AM7"" s=""(\d+)""");
                 if (amStyleMatch.Success)
                 {
                     var amStyle = int.Parse(amStyleMatch.Groups[1].Value, CultureInfo.InvariantCulture);
-                    if (!styles.Contains($"numFmtId=\"{monthKind}\""))
+                    if (!styles.Contains($"numFmtId=\"{monthFormatId}\""))
                     {
                         if (Regex.IsMatch(styles, @"<x:numFmts[^>]*>"))
                             styles = new Regex(@"<x:numFmts count=""(\d+)""([^>]*)>").Replace(styles,
-                                m => "<x:numFmts count=\"" + (int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) + 1) + "\"" + m.Groups[2].Value + $"><x:numFmt numFmtId=\"{monthKind}\" formatCode=\"mm\\/yy\" />", 1);
-                        else styles = new Regex(@"(<x:styleSheet[^>]*>)").Replace(styles, $"$1<x:numFmts count=\"1\"><x:numFmt numFmtId=\"{monthKind}\" formatCode=\"mm\\/yy\" /></x:numFmts>", 1);
+                                m => "<x:numFmts count=\"" + (int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) + 1) + "\"" + m.Groups[2].Value + $"><x:numFmt numFmtId=\"{monthFormatId}\" formatCode=\"mm\\/yy\" />", 1);
+                        else styles = new Regex(@"(<x:styleSheet[^>]*>)").Replace(styles, $"$1<x:numFmts count=\"1\"><x:numFmt numFmtId=\"{monthFormatId}\" formatCode=\"mm\\/yy\" /></x:numFmts>", 1);
                     }
                     styles = new Regex(@"(<x:cellXfs[^>]*>)([\s\S]*?)(</x:cellXfs>)").Replace(styles, m =>
                     {
@@ -384,7 +384,7 @@ public static class Eng0602Workbook
                         // The xf elements are counted by position, because a cell's s attribute is
                         // an index into cellXfs.
                         var body = Regex.Replace(m.Groups[2].Value, @"<x:xf [^>]*?(?:/>|>[\s\S]*?</x:xf>)",
-                            xf => ++i == amStyle ? Regex.Replace(xf.Value, @"numFmtId=""\d+""", $"numFmtId=\"{monthKind}\"") : xf.Value);
+                            xf => ++i == amStyle ? Regex.Replace(xf.Value, @"numFmtId=""\d+""", $"numFmtId=\"{monthFormatId}\"") : xf.Value);
                         return m.Groups[1].Value + body + m.Groups[3].Value;
                     }, 1);
                 }

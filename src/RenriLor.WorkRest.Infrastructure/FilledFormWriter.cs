@@ -74,10 +74,10 @@ public static class FilledFormWriter
         {
             // Absence of data is not a day off — it must never become one — so the row is left untouched;
             // the header above the grid is still filled.
-            if (!daySlots.TryGetValue(new DateOnly(year, month, d), out var slot)) continue;
+            if (!daySlots.TryGetValue(new DateOnly(year, month, d), out var slots)) continue;
             // With FirstDayRow 10, day 5 lands on row 14.
             var row = grid.FirstDayRow + d - 1;
-            var values = FormWriteRules.CellValues(profile, grid, slot, warnings);
+            var values = FormWriteRules.CellValues(profile, grid, slots, warnings);
             for (var i = 0; i < values.Count; i++)
             {
                 if (!values[i].Write) continue;
