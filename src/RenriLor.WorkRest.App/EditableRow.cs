@@ -64,10 +64,10 @@ public sealed class TimelineRow : INotifyPropertyChanged
         set
         {
             var automatic = DayComment.For(Original.Day, Slots(), states);
-            var value2 = (value ?? "").Trim();
+            var text = (value ?? "").Trim();
             // Text equal to the automatic comment is stored as empty, so it keeps following slot
             // edits and does not mark the row dirty.
-            customComment = value2 == automatic ? "" : value2;
+            customComment = text == automatic ? "" : text;
             Notify();
         }
     }

@@ -122,16 +122,16 @@ public partial class ExcelView : UserControl
             var first = new DateOnly(Year, Month, 1);
             var last = first.AddMonths(1).AddDays(-1);
             var ackList = await acks.ListAsync(first, last);
-            var checkable = 0;
+            var unacknowledged = 0;
             foreach (var row in selected)
             {
                 var sum = ComplianceReview.Summarize(row.Month.KnownLogs, first, last, row.Month.PriorRest);
                 // Only rest-shortfall days that have no acknowledgement for the same crew member
                 // and day are counted. Acknowledged days drop out.
-                checkable += sum.Days.Count(d => d.Kind == DayIssueKind.Violation && !ackList.Any(a => a.CrewId == row.Month.Crew.Id && a.Day == d.Day));
+                unacknowledged += sum.Days.Count(d => d.Kind == DayIssueKind.Violation && !ackList.Any(a => a.CrewId == row.Month.Crew.Id && a.Day == d.Day));
             }
 
-            var notes = EngExport.Notes(selected, checkable, Year, Month, DateOnly.FromDateTime(DateTime.Today), settings.Vessel);
+            var notes = EngExport.Notes(selected, unacknowledged, Year, Month, DateOnly.FromDateTime(DateTime.Today), settings.Vessel);
             // Notes are warnings only. Answering No cancels without writing a file.
             if (notes.Count > 0)
             {

@@ -61,13 +61,13 @@ public partial class StatusChangeWindow : Window {
       // Only the date is compared, so a later time today is still accepted.
       DateOnly day = DateOnly.FromDateTime(pickedDate); if (day > DateOnly.FromDateTime(DateTime.Today)) throw new InvalidOperationException(Lang.T("İleri tarihli durum değişikliği girilemez. Gün geldiğinde girin.", "A future status change cannot be entered. Enter it when the day comes."));
       DateTime at = VesselStatus.RoundDown(day.ToDateTime(ParseTime(TimeBox.Text, Lang.T("Durum saati", "Status time"))));
-      var maneuverCrew = new List<CrewMember>(); DateTime ms = default, me = default;
+      var maneuverCrew = new List<CrewMember>(); DateTime maneuverStart = default, maneuverEnd = default;
       if (ManeuverCheck.IsChecked == true) {
-        TimeOnly nowFrom = ParseTime(FromBox.Text, Lang.T("Manevra başlangıç", "Manoeuvre start")); TimeOnly nowTo = ParseTime(ToBox.Text, Lang.T("Manevra bitiş", "Manoeuvre end"));
+        TimeOnly maneuverFrom = ParseTime(FromBox.Text, Lang.T("Manevra başlangıç", "Manoeuvre start")); TimeOnly maneuverTo = ParseTime(ToBox.Text, Lang.T("Manevra bitiş", "Manoeuvre end"));
         // After Times, an end past the chosen day moves both ends back one day, so an overnight
         // manoeuvre ends on the chosen day.
-        if (nowFrom == nowTo) throw new InvalidOperationException(Lang.T("Manevra başlangıç ve bitiş saatini girin ya da \"Manevra da ekle\" işaretini kaldırın.", "Enter the manoeuvre start and end, or untick \"Also add manoeuvre\"."));
-        (ms, me) = WorkEvent.Times(day, nowFrom, nowTo); if (me.Date > day.ToDateTime(TimeOnly.MinValue)) { ms = ms.AddDays(-1); me = me.AddDays(-1); }
+        if (maneuverFrom == maneuverTo) throw new InvalidOperationException(Lang.T("Manevra başlangıç ve bitiş saatini girin ya da \"Manevra da ekle\" işaretini kaldırın.", "Enter the manoeuvre start and end, or untick \"Also add manoeuvre\"."));
+        (maneuverStart, maneuverEnd) = WorkEvent.Times(day, maneuverFrom, maneuverTo); if (maneuverEnd.Date > day.ToDateTime(TimeOnly.MinValue)) { maneuverStart = maneuverStart.AddDays(-1); maneuverEnd = maneuverEnd.AddDays(-1); }
         maneuverCrew = (CrewChecks.ItemsSource as IEnumerable<CheckBox> ?? []).Where(c => c.IsChecked ?? false).Select(c => (CrewMember)c.Tag!).ToList();
         // With no crew listed, an empty selection is allowed and only the status is saved.
         if (maneuverCrew.Count == 0 && CrewChecks.Items.Count > 0) throw new InvalidOperationException(Lang.T("Manevra için en az bir personel seçin.", "Select at least one crew member for the manoeuvre."));
@@ -82,7 +82,7 @@ public partial class StatusChangeWindow : Window {
       // same time hits the duplicate check.
       await schedules.SaveStateAsync(new VesselStateChange(at, target, offset, 0));
       if (maneuverCrew.Count > 0) {
-        var evt = new WorkEvent(Guid.NewGuid(), 'M', ms, me, maneuverCrew.Select(p => p.Id).ToList(), VesselStatus.Name(target)).Validate();
+        var evt = new WorkEvent(Guid.NewGuid(), 'M', maneuverStart, maneuverEnd, maneuverCrew.Select(p => p.Id).ToList(), VesselStatus.Name(target)).Validate();
         await events.SaveAsync(evt); ManualDayNotice = await EventWindow.ManualNotice(evt, maneuverCrew, logs);
       }
       DialogResult = true;

@@ -144,8 +144,8 @@ public partial class WizardWindow : Window
             // Preview runs the exact classification the save would, over the operator's first day.
             FormProfile draft = BuildProfile("Önizleme", "preview");
             // The profile built here always holds exactly one grid.
-            var (rests, diagnostics) = SlotDecoder.DecodeDay(draft, draft.Grids[0], sample);
-            PreviewText.Text = FormatSlots(rests) + (diagnostics.Count == 0 ? "" : "\n\n" + string.Join("\n", diagnostics));
+            var (slots, diagnostics) = SlotDecoder.DecodeDay(draft, draft.Grids[0], sample);
+            PreviewText.Text = FormatSlots(slots) + (diagnostics.Count == 0 ? "" : "\n\n" + string.Join("\n", diagnostics));
             previewed = true;
             StatusText.Text = "Önizleme hazır. Doğruysa ileri gidin.";
         }

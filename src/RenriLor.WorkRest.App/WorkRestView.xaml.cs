@@ -142,20 +142,20 @@ public partial class WorkRestView
             }
             else foreach(var person in crew) persons.Add((person,DateOnly.FromDateTime(day)));
             var list = new List<TimelineRow>();
-            var schedules = await this.schedules.ListAssignmentsAsync();
-            var states = await this.schedules.ListStatesAsync();
+            var assignments = await schedules.ListAssignmentsAsync();
+            var states = await schedules.ListStatesAsync();
             var sharedEvents = events is null ? [] : await events.ListAsync();
             foreach(var item in persons)
             {
-                var row = await logs.GetAsync(item.Person.Id,item.Day);
-                var resolved = generator.Resolve(item.Person.Id,item.Day,schedules,states,row,sharedEvents);
+                var log = await logs.GetAsync(item.Person.Id,item.Day);
+                var resolved = generator.Resolve(item.Person.Id,item.Day,assignments,states,log,sharedEvents);
                 // The daily view hides people who are not aboard. The monthly view keeps every day
                 // of the month.
                 if(Monthly || resolved.Origin != DayOrigin.NotAboard)
                 {
                     // A clearly future day carries no outcome until real time reaches it,
                     // but an existing saved log is always real.
-                    bool future = row is null && item.Day > DateOnly.FromDateTime(DateTime.Today)
+                    bool future = log is null && item.Day > DateOnly.FromDateTime(DateTime.Today)
                                   && resolved.Origin is (DayOrigin.Defined or DayOrigin.MissingPosition);
                     // Future days show all-unknown cells with no comment.
                     if(future) resolved = resolved with { Log = resolved.Log with { Slots=DailyLog.UnknownSlots, Comment="" } };
@@ -181,7 +181,7 @@ public partial class WorkRestView
                     var earlier = item.Day.AddDays(-offset);
                     if(planned.Contains((item.Person,earlier)) || nextEarlierRest.ContainsKey((item.Person.Id,earlier))) continue;
                     var earlierLog = await logs.GetAsync(item.Person.Id,earlier);
-                    var r = generator.Resolve(item.Person.Id,earlier,schedules,states,earlierLog,sharedEvents);
+                    var r = generator.Resolve(item.Person.Id,earlier,assignments,states,earlierLog,sharedEvents);
                     // For days with no work pattern or spent off board, rest comes from the
                     // prior-rest records and is null when no record exists. Otherwise a day with
                     // any unknown cell has unknown rest.
@@ -267,9 +267,9 @@ public partial class WorkRestView
     /// one half-hour. The whole click is one undo step.
     /// </summary>
     private void BeginPaint(object sender,MouseButtonEventArgs e){if(busy)return;Table.CommitEdit();var source = e.OriginalSource as DependencyObject;var header=Ancestor<DataGridColumnHeader>(source);var headerColumn=header?.Column;if(headerColumn is not null&&headerColumn.DisplayIndex is>=1 and<=48){int column=headerColumn.DisplayIndex-1;var around=e.GetPosition(header);bool upper=around.Y<header!.ActualHeight/2;Remember();foreach(var row in rows){if(upper){row.Paint(column/2*2,brush);row.Paint(column/2*2+1,brush);}else row.Paint(column,brush);}e.Handled=true;return;}
-        var source2 = e.OriginalSource as DependencyObject;var cell=Ancestor<DataGridCell>(source2);if(cell?.DataContext is not TimelineRow row2)return;
+        var cell=Ancestor<DataGridCell>(source);if(cell?.DataContext is not TimelineRow clickedRow)return;
         // Clicking the label cell paints all 48 cells of that row after confirmation.
-        if(cell.Column.DisplayIndex==0){if(MessageBox.Show(L("Bu satırın 24 saati seçili fırçayla işaretlensin mi?","Mark this entire 24-hour row with the selected brush?"),"RenriLor Work & Rest",MessageBoxButton.YesNo,MessageBoxImage.Question)==MessageBoxResult.Yes){Remember();for(int column=0;column<48;column++)row2.Paint(column,brush);}e.Handled=true;return;}
+        if(cell.Column.DisplayIndex==0){if(MessageBox.Show(L("Bu satırın 24 saati seçili fırçayla işaretlensin mi?","Mark this entire 24-hour row with the selected brush?"),"RenriLor Work & Rest",MessageBoxButton.YesNo,MessageBoxImage.Question)==MessageBoxResult.Yes){Remember();for(int column=0;column<48;column++)clickedRow.Paint(column,brush);}e.Handled=true;return;}
         // The table captures the mouse so moves outside the grid and the release still arrive. The
         // undo step is deferred to PaintCell.
         if(cell.Column.DisplayIndex is >=1 and<=48){painting=true;strokeRemembered=false;Table.Focus();Mouse.Capture(Table);PaintCell(cell);e.Handled=true;}
