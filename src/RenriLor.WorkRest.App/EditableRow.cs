@@ -28,7 +28,7 @@ public sealed class TimelineCell(char value, bool hideUnknown = false) : INotify
     /// <summary>
     /// Rest slots show blank. Unknown slots show "?" unless the cell was created to hide them.
     /// </summary>
-    public string Symbol => code switch { '.' => "", '?' => hideUnknown ? "" : "?", var c when c == 'X' => "X", _ => $"{code}" };
+    public string Symbol => code switch { '.' => "", '?' => hideUnknown ? "" : "?", 'X' => "X", _ => $"{code}" };
     public Brush Background => new SolidColorBrush((Color)ColorConverter.ConvertFromString(code switch
     {
         'X' => "#A7ECE5",

@@ -38,7 +38,7 @@ public partial class EventWindow : Window
 
         // New events can only take M, D or B; X is listed only when the event being edited already
         // has it, so the picker can still show it.
-        var choices = "MDB".Select(c => new KeyValuePair<char, string>(c, $"{WorkEvent.Name(c)} ({c})")).ToList();
+        var choices = WorkEvent.NewCodes.Select(c => new KeyValuePair<char, string>(c, $"{WorkEvent.Name(c)} ({c})")).ToList();
         if (existing?.Code == 'X') choices.Add(new('X', WorkEvent.Name('X')));
         CodePicker.ItemsSource = choices;
         CodePicker.SelectedValue = existing?.Code ?? 'M';

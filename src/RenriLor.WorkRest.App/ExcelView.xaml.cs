@@ -19,7 +19,6 @@ public partial class ExcelView : UserControl
     private readonly VesselSettingsStore settingsStore;
     private VesselSettings settings;
     private IReadOnlyList<VesselStateChange> states = Array.Empty<VesselStateChange>();
-    private static readonly CultureInfo Tr = CultureInfo.GetCultureInfo("tr-TR");
     private bool ready;
     private List<ExcelCrewItem> items = new();
     private int loadVersion;

@@ -148,8 +148,7 @@ public partial class MainWindow
         SingleScroll(voyagePage);
         DarkMenu.IsChecked = ThemeManager.Dark;
         LightMenu.IsChecked = !ThemeManager.Dark;
-        var settingsNow = settings.Load();
-        ApplyScale(settingsNow.Scale);
+        ApplyScale(settings.Load().Scale);
         AutoBackupMenu.IsChecked = false; // demo: no automatic backup
         AutoBackupMenu.IsEnabled = false;
         ImportMenu.IsEnabled = false;     // demo: no import from forms

@@ -97,9 +97,9 @@ public sealed class StatusCard : Border
                 chip.Text = VesselStatus.Name(last.Position);
                 (chipBox.Background, chip.Foreground) = last.Position switch
                 {
-                    ShipPosition.Sea => (new SolidColorBrush(Color.FromRgb(30, 64, 175)), (Brush)Brushes.White),
-                    ShipPosition.Port => (new SolidColorBrush(Color.FromRgb(22, 101, 52)), (Brush)Brushes.White),
-                    _ => (new SolidColorBrush(Color.FromRgb(146, 64, 14)), (Brush)Brushes.White),
+                    ShipPosition.Sea => (new SolidColorBrush(Color.FromRgb(30, 64, 175)), Brushes.White),
+                    ShipPosition.Port => (new SolidColorBrush(Color.FromRgb(22, 101, 52)), Brushes.White),
+                    _ => (new SolidColorBrush(Color.FromRgb(146, 64, 14)), Brushes.White),
                 };
                 info.Text = VesselStatus.LastChangeText(last, DateOnly.FromDateTime(DateTime.Today))
                     + Lang.T(" · Doğru değilse durum değişikliğini girmeyi unutmuş olabilirsiniz.", " · If this is wrong, a status change may not have been entered.");

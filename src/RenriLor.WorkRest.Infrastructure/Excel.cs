@@ -17,8 +17,6 @@ public sealed record EngCrewSheet(string Name, string Duty, bool Watchkeeper, Da
 /// </summary>
 public static class Eng0602Workbook
 {
-    private const string Ns = "x:";
-
     /// <summary>Gömülü form şablonu.</summary>
     public static byte[] DefaultTemplate()
     {
