@@ -117,7 +117,7 @@ public sealed class TimelineRow : INotifyPropertyChanged
     public void Apply(RowState state)
     {
         // The state must carry at least 48 slot characters.
-        for (var i = 0; i < 48; i++) Cells[i].Code = state.Slots[i];
+        for (var i = 0; i < DayConverter.SlotCount; i++) Cells[i].Code = state.Slots[i];
         customComment = state.Comment; offset = state.Offset;
         NotifyAll(); Changed?.Invoke();
     }

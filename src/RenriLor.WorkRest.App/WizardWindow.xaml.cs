@@ -226,7 +226,7 @@ public partial class WizardWindow : Window
     // says which cell.
     private void ReadSample(GridProfile grid, string path)
     {
-        int slots = grid.Granularity == GridGranularity.HalfHour ? 48 : 24;
+        int slots = grid.Granularity == GridGranularity.HalfHour ? DayConverter.SlotCount : 24;
         // Example: half-hour grid, first column 6, one column per box gives 6 + 48 − 1 = 53, so
         // the range ends at BA.
         int lastColumn = grid.FirstSlotColumn + slots * grid.ColumnsPerCell - 1;

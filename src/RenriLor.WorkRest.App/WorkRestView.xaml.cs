@@ -34,7 +34,7 @@ public partial class WorkRestView
     private char brush = 'X';
     private Guid? loadedCrew;
     private DateTime loadedDate = DateTime.Today;
-    private readonly (TextBlock Upper, TextBlock Lower)[] headers = new (TextBlock, TextBlock)[48];
+    private readonly (TextBlock Upper, TextBlock Lower)[] headers = new (TextBlock, TextBlock)[DayConverter.SlotCount];
     private int highlightedColumn = -1;
     private bool Monthly => MonthlyMode.IsChecked == true;
     /// <summary>
@@ -73,7 +73,7 @@ public partial class WorkRestView
         // columns.
         if(painting)FinishStroke();Table.CommitEdit();Table.Columns.Clear();
         Table.Columns.Add(new DataGridTextColumn{Header=Monthly?L("Tarih","Date"):L("Personel","Crew"),Binding=new Binding("Label"),Width=170,MinWidth=170,IsReadOnly=true});
-        for(int halfIndex=0;halfIndex<48;halfIndex++)
+        for(int halfIndex=0;halfIndex<DayConverter.SlotCount;halfIndex++)
         {
             var cellVisual=new FrameworkElementFactory(typeof(TextBlock));
             cellVisual.SetBinding(TextBlock.TextProperty,new Binding($"Cells[{halfIndex}].Symbol"));
@@ -266,13 +266,13 @@ public partial class WorkRestView
     /// half of a header paints both halves of that hour for every row, and the lower half paints
     /// one half-hour. The whole click is one undo step.
     /// </summary>
-    private void BeginPaint(object sender,MouseButtonEventArgs e){if(busy)return;Table.CommitEdit();var source = e.OriginalSource as DependencyObject;var header=Ancestor<DataGridColumnHeader>(source);var headerColumn=header?.Column;if(headerColumn is not null&&headerColumn.DisplayIndex is>=1 and<=48){int column=headerColumn.DisplayIndex-1;var around=e.GetPosition(header);bool upper=around.Y<header!.ActualHeight/2;Remember();foreach(var row in rows){if(upper){row.Paint(column/2*2,brush);row.Paint(column/2*2+1,brush);}else row.Paint(column,brush);}e.Handled=true;return;}
+    private void BeginPaint(object sender,MouseButtonEventArgs e){if(busy)return;Table.CommitEdit();var source = e.OriginalSource as DependencyObject;var header=Ancestor<DataGridColumnHeader>(source);var headerColumn=header?.Column;if(headerColumn is not null&&headerColumn.DisplayIndex is>=1 and<=DayConverter.SlotCount){int column=headerColumn.DisplayIndex-1;var around=e.GetPosition(header);bool upper=around.Y<header!.ActualHeight/2;Remember();foreach(var row in rows){if(upper){row.Paint(column/2*2,brush);row.Paint(column/2*2+1,brush);}else row.Paint(column,brush);}e.Handled=true;return;}
         var cell=Ancestor<DataGridCell>(source);if(cell?.DataContext is not TimelineRow clickedRow)return;
         // Clicking the label cell paints all 48 cells of that row after confirmation.
-        if(cell.Column.DisplayIndex==0){if(MessageBox.Show(L("Bu satırın 24 saati seçili fırçayla işaretlensin mi?","Mark this entire 24-hour row with the selected brush?"),"RenriLor Work & Rest",MessageBoxButton.YesNo,MessageBoxImage.Question)==MessageBoxResult.Yes){Remember();for(int column=0;column<48;column++)clickedRow.Paint(column,brush);}e.Handled=true;return;}
+        if(cell.Column.DisplayIndex==0){if(MessageBox.Show(L("Bu satırın 24 saati seçili fırçayla işaretlensin mi?","Mark this entire 24-hour row with the selected brush?"),"RenriLor Work & Rest",MessageBoxButton.YesNo,MessageBoxImage.Question)==MessageBoxResult.Yes){Remember();for(int column=0;column<DayConverter.SlotCount;column++)clickedRow.Paint(column,brush);}e.Handled=true;return;}
         // The table captures the mouse so moves outside the grid and the release still arrive. The
         // undo step is deferred to PaintCell.
-        if(cell.Column.DisplayIndex is >=1 and<=48){painting=true;strokeRemembered=false;Table.Focus();Mouse.Capture(Table);PaintCell(cell);e.Handled=true;}
+        if(cell.Column.DisplayIndex is >=1 and<=DayConverter.SlotCount){painting=true;strokeRemembered=false;Table.Focus();Mouse.Capture(Table);PaintCell(cell);e.Handled=true;}
     }
     private void PaintCell(DataGridCell cell)
     {
@@ -284,7 +284,7 @@ public partial class WorkRestView
     private void ContinuePaint(object sender,MouseEventArgs e)
     {
         var hit=Table.InputHitTest(e.GetPosition(Table));var cell=Ancestor<DataGridCell>(hit as DependencyObject);
-        HighlightColumn(cell?.Column?.DisplayIndex is >=1 and<=48?cell.Column.DisplayIndex-1:-1);
+        HighlightColumn(cell?.Column?.DisplayIndex is >=1 and<=DayConverter.SlotCount?cell.Column.DisplayIndex-1:-1);
         if(!painting)return;
         // Ends the stroke if the button was released without the up event reaching the table.
         if(e.LeftButton!=MouseButtonState.Pressed){FinishStroke();return;}

@@ -14,8 +14,8 @@ public static class FormWriteRules
                                                       List<string> warnings)
     {
         // Every index below assumes exactly 48 codes, so hourly cell n can read slots 2n and 2n+1.
-        if (slots.Length != 48) throw new ArgumentException("A day must have 48 slots.");
-        int cellCount = grid.Granularity == GridGranularity.HalfHour ? 48 : 24;
+        if (slots.Length != DayConverter.SlotCount) throw new ArgumentException("A day must have 48 slots.");
+        int cellCount = grid.Granularity == GridGranularity.HalfHour ? DayConverter.SlotCount : 24;
         var cells = new CellWrite[cellCount];
         for (int cell = 0; cell < cellCount; cell++)
         {

@@ -38,7 +38,7 @@ public static class WorkPattern
     public static bool[] Parse(string text)
     {
         if (string.IsNullOrWhiteSpace(text)) throw new ArgumentException("Enter work ranges or OFF for a rest-only pattern.");
-        var slots = new bool[48];
+        var slots = new bool[DayConverter.SlotCount];
         if (text.Trim().Equals("OFF", StringComparison.OrdinalIgnoreCase)) return slots;
         static int Slot(int h, int s, bool end)
         {
@@ -59,11 +59,11 @@ public static class WorkPattern
             // This is checked before an end of 0 becomes 48, so 00-00 is rejected while 00-24
             // covers the whole day.
             if (i == e) throw new ArgumentException("Equal start and end do not define a shift; use 00-24 for a full day.");
-            if (e == 0) e = 48;
+            if (e == 0) e = DayConverter.SlotCount;
             // An end that is not after the start wraps past midnight: 22:00-02:00 sets slots 44-47
             // and 0-3.
             if (e > i) for (int k = i; k < e; k++) slots[k] = true;
-            else { for (int k = i; k < 48; k++) slots[k] = true; for (int k = 0; k < e; k++) slots[k] = true; }
+            else { for (int k = i; k < DayConverter.SlotCount; k++) slots[k] = true; for (int k = 0; k < e; k++) slots[k] = true; }
         }
         return slots;
     }
@@ -123,7 +123,7 @@ public sealed class ScheduleGenerator : IScheduleGenerator
         if (orderedStates.Select(x => x.EffectiveLocal).Distinct().Count() != orderedStates.Length) throw new ArgumentException("Duplicate ship state time.");
         var slots = DailyLog.UnknownSlots.ToCharArray();
         int? offset = null;
-        for (int i = 0; i < 48; i++)
+        for (int i = 0; i < DayConverter.SlotCount; i++)
         {
             var half = day.ToDateTime(TimeOnly.MinValue).AddMinutes(i * 30);
             // A state holds until the next one, so a change made before this day governs its first

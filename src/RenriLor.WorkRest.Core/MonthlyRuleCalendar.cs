@@ -80,7 +80,7 @@ public sealed record RuleFinding(string Code, DateTime StartLocal, DateTime EndL
 public static class RestRules
 {
     /// <summary>Number of half-hour slots per day, equal to 48.</summary>
-    private const int Slots = 48;
+    private const int Slots = DayConverter.SlotCount;
 
     /// <summary>
     /// Evaluates driver rest rules and returns deterministic findings within the requested range.

@@ -7,9 +7,9 @@ public static class SlotDecoder
     {
         // Hour-block forms have 24 cells, and each fills two half-hour slots: cell index 13 fills
         // slots 26 and 27.
-        int expected = grid.Granularity == GridGranularity.Hour ? 24 : 48;
+        int expected = grid.Granularity == GridGranularity.Hour ? 24 : DayConverter.SlotCount;
         if (cells.Count != expected) throw new ArgumentException($"Expected {expected} cells, got {cells.Count}.");
-        var slots = new char[48];
+        var slots = new char[DayConverter.SlotCount];
         var warnings = new List<string>();
         for (int i = 0; i < expected; i++)
         {

@@ -88,7 +88,7 @@ public static class VesselStatus
     public static string Mark(string slots, int first, int end, char code = 'M')
     {
         // The row must be exactly 48 slots long and the range must not be empty.
-        if (slots.Length != 48 || first < 0 || end > 48 || first >= end)
+        if (slots.Length != DayConverter.SlotCount || first < 0 || end > DayConverter.SlotCount || first >= end)
             throw new ArgumentException("Geçersiz aralık.");
         var a = slots.ToCharArray();
         for (int i = first; i < end; i++) a[i] = code;

@@ -32,6 +32,6 @@ public static class WorkEvents
     /// <summary>
     /// Slot 48, which is an End at midnight, prints as 24:00, and slot 3 prints as 01:30.
     /// </summary>
-    public static string SlotTime(int slot) => slot >= 48
+    public static string SlotTime(int slot) => slot >= DayConverter.SlotCount
         ? "24:00" : $"{slot / 2:00}:{slot % 2 * 30:00}";
 }

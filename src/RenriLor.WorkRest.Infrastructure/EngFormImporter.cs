@@ -118,15 +118,15 @@ public static class EngFormImporter
     {
         // Slot n starts at n/2 hours. Slot 17 gives "08:30", and slot 48, the end past the last
         // slot, gives "24".
-        string Time(int slot) => slot == 48 ? "24" : (slot % 2 == 0 ? $"{slot / 2:00}" : $"{slot / 2:00}:30");
+        string Time(int slot) => slot == DayConverter.SlotCount ? "24" : (slot % 2 == 0 ? $"{slot / 2:00}" : $"{slot / 2:00}:30");
         var ranges = new List<string>();
         int i = 0;
         // The work string must hold at least 48 characters, where '1' marks a worked half hour.
-        while (i < 48)
+        while (i < DayConverter.SlotCount)
         {
             if (work[i] != '1') { i++; continue; }
             int j = i;
-            while (j < 48 && work[j] == '1') j++;
+            while (j < DayConverter.SlotCount && work[j] == '1') j++;
             ranges.Add(Time(i) + "-" + Time(j));
             i = j;
         }
@@ -204,7 +204,7 @@ public static class EngFormImporter
                 for (var d = from; d <= lastDay; d = d.AddDays(1))
                     if (d.Month == part.Month.Month && !slots.ContainsKey(d)
                         && (left is not { } lf || d <= lf))
-                        slots[d] = new string('.', 48);
+                        slots[d] = new string('.', DayConverter.SlotCount);
             }
 
             // The most frequent daily pattern becomes the sea watch.

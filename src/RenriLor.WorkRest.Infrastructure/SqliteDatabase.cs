@@ -39,7 +39,7 @@ internal static class SqliteDatabase
             cmd.Transaction = tx;
             cmd.CommandText = "PRAGMA user_version";
             var version = Convert.ToInt32(await cmd.ExecuteScalarAsync());
-            if (version > 7)
+            if (version > BackupService.MaxSchema)
                 throw new NotSupportedException(
                     "Database was created by a newer application. Update this application.");
             // A fresh file starts at 0 and gets the base tables, then passes through every later
