@@ -16,7 +16,7 @@ public sealed record HeaderValues(string? CrewName, string? Rank);
 public sealed record FillReport(int DaysWritten, int CellsWritten, IReadOnlyList<string> Warnings);
 
 /// <summary>
-/// Step 4 — writes a month of work/rest values into the PERSONNEL'S OWN approved file.
+/// Writes a month of work/rest values into the PERSONNEL'S OWN approved file.
 ///
 /// Non-negotiable properties of this writer:
 /// <list type="bullet">

@@ -7,7 +7,7 @@ namespace RenriLor.WorkRest.Infrastructure;
 public sealed record MonthlyExportResult(FillReport Report, IReadOnlyList<DateOnly> MissingDays);
 
 /// <summary>
-/// Step 4 entry point: gathers a month of logbook entries and fills the personnel's own approved form
+/// Gathers a month of logbook entries and fills the personnel's own approved form
 /// with them. Days the company never entered are deliberately left out of the dictionary and therefore
 /// left untouched in the form — the writer never invents a day off (logbook prohibitions).
 /// </summary>
