@@ -25,6 +25,6 @@ public sealed class ExcelCrewItem : INotifyPropertyChanged
     /// <summary>
     /// Zero violation days shows as "none" rather than "0".
     /// </summary>
-    public string Issues => Row.ViolationDays > 0 ? Row.ViolationDays.ToString(System.Globalization.CultureInfo.InvariantCulture) : Lang.T("yok", "none");
+    public string Issues => Row.ViolationDays > 0 ? Row.ViolationDays.ToString(CultureInfo.InvariantCulture) : Lang.T("yok", "none");
     public event PropertyChangedEventHandler? PropertyChanged;
 }

@@ -456,20 +456,20 @@ public partial class MainWindow
         await NavigateTo((string)((MenuItem)sender).Tag);
     }
 
-    private void CanUndoFromMenu(object sender, System.Windows.Input.CanExecuteRoutedEventArgs e)
+    private void CanUndoFromMenu(object sender, CanExecuteRoutedEventArgs e)
     {
         // Undo and redo are offered only on the hours table.
         e.CanExecute = current == "Table" && workRestView.CanUndoChanges;
         e.Handled = true;
     }
 
-    private void CanRedoFromMenu(object sender, System.Windows.Input.CanExecuteRoutedEventArgs e)
+    private void CanRedoFromMenu(object sender, CanExecuteRoutedEventArgs e)
     {
         e.CanExecute = current == "Table" && workRestView.CanRedoChanges;
         e.Handled = true;
     }
 
-    private void UndoFromMenu(object sender, System.Windows.Input.ExecutedRoutedEventArgs e)
+    private void UndoFromMenu(object sender, ExecutedRoutedEventArgs e)
     {
         if (current == "Table")
         {
@@ -479,7 +479,7 @@ public partial class MainWindow
         e.Handled = true;
     }
 
-    private void RedoFromMenu(object sender, System.Windows.Input.ExecutedRoutedEventArgs e)
+    private void RedoFromMenu(object sender, ExecutedRoutedEventArgs e)
     {
         if (current == "Table")
         {
@@ -681,7 +681,7 @@ public partial class MainWindow
 
     private bool revertingLanguage;
 
-    private async void ChangeLanguage(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    private async void ChangeLanguage(object sender, SelectionChangedEventArgs e)
     {
         // SelectedIndex in the XAML raises this event during InitializeComponent, before the views
         // exist. A null helpView detects that pass.
@@ -702,12 +702,12 @@ public partial class MainWindow
             return;
         }
 
-        var item = (System.Windows.Controls.ComboBoxItem)LanguagePicker.SelectedItem;
+        var item = (ComboBoxItem)LanguagePicker.SelectedItem;
         var en = (string)item.Tag == "en";
         Loc.SetLanguage(en);
         // The string dictionary must stay first in MergedDictionaries, because it is replaced by
         // index.
-        System.Windows.Application.Current.Resources.MergedDictionaries[0] = new System.Windows.ResourceDictionary
+        Application.Current.Resources.MergedDictionaries[0] = new ResourceDictionary
         {
             Source = new Uri($"Resources/Strings.{item.Tag}.xaml", UriKind.Relative),
         };

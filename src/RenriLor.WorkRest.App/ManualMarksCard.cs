@@ -21,7 +21,7 @@ public sealed record ManualMarkRow(DateOnly Day, string Date, string Time, strin
 /// marks adds nothing.</remarks>
 public sealed class ManualMarksCard : Border
 {
-    private static readonly System.Globalization.CultureInfo Tr = System.Globalization.CultureInfo.GetCultureInfo("tr-TR");
+    private static readonly CultureInfo Tr = CultureInfo.GetCultureInfo("tr-TR");
     /// <summary>Collects the marks for <paramref name="year"/>/<paramref name="month"/> and redraws.</summary>
     public async Task RefreshAsync(int year, int month)
     {

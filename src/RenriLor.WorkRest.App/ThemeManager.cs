@@ -24,8 +24,8 @@ public static class ThemeManager {
   public static void ApplyColors(bool dark) {
     // Banner points are stored as Color values, unlike the palette's brushes, so anything reading
     // them gets a Color.
-    Application.Current.Resources["BannerA"] = (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(dark ? "#132238" : "#E4ECF5");
-    Application.Current.Resources["BannerB"] = (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(dark ? "#1E3A4D" : "#D2E6EC");
+    Application.Current.Resources["BannerA"] = (Color)ColorConverter.ConvertFromString(dark ? "#132238" : "#E4ECF5");
+    Application.Current.Resources["BannerB"] = (Color)ColorConverter.ConvertFromString(dark ? "#1E3A4D" : "#D2E6EC");
   }
   public static void Apply(bool dark) {
     Dark = dark;
@@ -33,7 +33,7 @@ public static class ThemeManager {
     // Each call replaces the resources with new brushes; only DynamicResource or
     // SetResourceReference users pick up the change, StaticResource users keep the old brush.
     foreach ((string key, string darkValue, string lightValue) in Palette)
-      Application.Current.Resources[key] = new SolidColorBrush((System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(dark ? darkValue : lightValue));
+      Application.Current.Resources[key] = new SolidColorBrush((Color)ColorConverter.ConvertFromString(dark ? darkValue : lightValue));
   }
   /// <summary>
   /// A resource reference rather than a fixed brush, so the text recolours when the theme changes

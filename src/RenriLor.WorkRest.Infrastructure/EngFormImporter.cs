@@ -106,8 +106,8 @@ public static class EngFormImporter
                         || ws.Cell("Q7").GetString().Trim().Length == 0;
             // Upper-casing with tr-TR keeps the dotted and dotless i distinct, so the same name
             // from different sheets gives the same text.
-            result.Add(new ImportedSheet(path, ws.Cell("AM5").GetString().Trim().ToUpper(System.Globalization.CultureInfo.GetCultureInfo("tr-TR")),
-                ws.Cell("AM6").GetString().Trim().ToUpper(System.Globalization.CultureInfo.GetCultureInfo("tr-TR")), free, month, signOn, signOff, days, comments,
+            result.Add(new ImportedSheet(path, ws.Cell("AM5").GetString().Trim().ToUpper(CultureInfo.GetCultureInfo("tr-TR")),
+                ws.Cell("AM6").GetString().Trim().ToUpper(CultureInfo.GetCultureInfo("tr-TR")), free, month, signOn, signOff, days, comments,
                 ordered.Count > 0 ? ordered[0] : null, ordered.Count > 0 ? ordered[^1] : null, halves));
         }
         return result;

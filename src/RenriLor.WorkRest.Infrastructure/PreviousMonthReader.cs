@@ -14,7 +14,7 @@ public static class PreviousMonthReader
     /// Converts a 1-based column number to letters: 1 gives A, 26 gives Z, 27 gives AA.
     /// </summary>
     static string Col(int n) { var s = ""; while (n > 0) { s = (char)(65 + (n - 1) % 26) + s; n = (n - 1) / 26; } return s; }
-    static readonly System.Globalization.CultureInfo Tr = System.Globalization.CultureInfo.GetCultureInfo("tr-TR");
+    static readonly CultureInfo Tr = CultureInfo.GetCultureInfo("tr-TR");
     /// <summary>
     /// Turkish casing, so a dotted or dotless "i" typed either way upper-cases the same on both
     /// sides of a name comparison.
